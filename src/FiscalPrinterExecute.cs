@@ -79,9 +79,9 @@ namespace FiscalPrinterSelfHosted.FiscalPrinter
                         {
                             if (str == "ELZAB")
                             {
-                                this.stateOpen = "POSNETTHERMAL5 - inicjacja drukarki..";
+                                this.stateOpen = "ELZAB - inicjacja drukarki..";
                                 Elzab elzab = new Elzab();
-                                this.stateOpen = "ELZAB - pobranie konfiguracji POSNETTHERMAL5..";
+                                this.stateOpen = "ELZAB - pobranie konfiguracji ELZAB..";
                                 elzab.Configure(this.doc);
                                 string documentType = this.documentType;
                                 switch (documentType)

@@ -1,3 +1,5 @@
+using System.Security;
+
 namespace FiscalPrinterSelfHosted.FiscalPrinter
 {
     public class FiscalPrinterResult
@@ -12,12 +14,12 @@ namespace FiscalPrinterSelfHosted.FiscalPrinter
 
         /// <summary>
         /// string.Format turns null properties into empty elements, for example
-        /// &lt;stateClose&gt;&lt;/stateClose&gt;.
+        /// &lt;stateClose&gt;&lt;/stateClose&gt;. Values are escaped, so a message with '&lt;' or '&amp;' stays text.
         /// </summary>
         public string toXml()
         {
             return string.Format("<root><stateOpen>{0}</stateOpen><stateClose>{1}</stateClose><errorMessage>{2}</errorMessage><errorComment>{3}</errorComment></root>",
-    this.stateOpen, this.stateClose, this.errorMessage, this.errorComment);
+    SecurityElement.Escape(this.stateOpen), SecurityElement.Escape(this.stateClose), SecurityElement.Escape(this.errorMessage), SecurityElement.Escape(this.errorComment));
         }
     }
 }

@@ -4,6 +4,7 @@ using System.IO.Ports;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using FiscalPrinterSelfHosted.FiscalPrinter;
 using Xunit;
 
@@ -97,6 +98,13 @@ public class JobTests
         }
         Assert.Equal("<root><stateOpen>Budowa xml z posta</stateOpen><stateClose></stateClose><errorMessage>Data at the root level is invalid. Line 1, position 1."
             + "</errorMessage><errorComment></errorComment></root>", answer);
+    }
+
+    [Fact]
+    public void ResultXmlKeepsAMessageWithALessThanSignAsText()
+    {
+        string xml = new FiscalPrinterExecute("<a><<b/></a>").Execute().toXml();
+        Assert.StartsWith("Name cannot begin with the '<' character", XDocument.Parse(xml).Root.Element("errorMessage").Value);
     }
 
     [Theory]
