@@ -70,21 +70,19 @@ namespace FiscalPrinterSelfHosted.FiscalPrinter
             {
                 if (string.IsNullOrWhiteSpace(this.errorMessage))
                 {
-                    string str = this.fiscalPrinterFactory;
                     // After a successful Init, the factory is "" rather than null when the tag is
                     // absent, so it reaches the model-name error below.
-                    if (str != null)
+                    if (this.fiscalPrinterFactory != null)
                     {
-                        if (str != "POSNETTHERMAL5")
+                        if (this.fiscalPrinterFactory != "POSNETTHERMAL5")
                         {
-                            if (str == "ELZAB")
+                            if (this.fiscalPrinterFactory == "ELZAB")
                             {
                                 this.stateOpen = "ELZAB - inicjacja drukarki..";
                                 Elzab elzab = new Elzab();
                                 this.stateOpen = "ELZAB - pobranie konfiguracji ELZAB..";
                                 elzab.Configure(this.doc);
-                                string documentType = this.documentType;
-                                switch (documentType)
+                                switch (this.documentType)
                                 {
                                     case "bill":
                                     this.stateOpen = "ELZAB - wydruk paragonu..";
@@ -121,8 +119,7 @@ namespace FiscalPrinterSelfHosted.FiscalPrinter
                             PosnetThermal5 posnetThermal5 = new PosnetThermal5();
                             this.stateOpen = "POSNETTHERMAL5 - pobranie konfiguracji POSNETTHERMAL5..";
                             posnetThermal5.Configure(this.doc);
-                            string documentType = this.documentType;
-                            switch (documentType)
+                            switch (this.documentType)
                             {
                                 case "bill":
                                   this.stateOpen = "POSNETTHERMAL5 - wydruk paragonu..";
